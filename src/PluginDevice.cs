@@ -10,14 +10,11 @@ using System.ComponentModel.Composition;
 using System.Threading;
 using JabraHidDevice;
 using DeviceApi;
-using DeviceApi.Entities;
-using DeviceApi.EventArgsClasses;
 using DevicePluginInterface;
 using DevicePluginInterface.Settings;
 using FirmwareUpdateFeatureInterface;
 using DiagnosticsDataFeatureInterface;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
-using Microsoft.Practices.EnterpriseLibrary.Logging.ExtraInformation;
 
 namespace LINK230_260
 {
