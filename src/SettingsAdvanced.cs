@@ -541,6 +541,7 @@ namespace LINK230_260
                         // Lync, then standard.
                         if (!foundTargetSpGuid)
                         {
+                            spGuid = Guid.Empty;
                             var lyncSoftPhone = availableSoftphoneInfos.Where(softphone => softphone.IsLyncSoftphone).FirstOrDefault();
                             if (device.IsLyncCompliant)
                             {
@@ -793,6 +794,7 @@ namespace LINK230_260
                     var preferredSoftphoneSettingGuidValues = availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
                     var preferredSoftphoneInfo = availableSoftphoneInfos.Where(softphoneInfo => spGuid.Equals(softphoneInfo.Id)).FirstOrDefault();
                     var preferredSoftphoneName = preferredSoftphoneInfo != null ? preferredSoftphoneInfo.Name : availableSoftphoneInfos[0].Name;
+                    preferredSoftphoneSettingEnabled = true;
                     deviceSettings[preferredSoftphoneGuid] = new Setting(
                         id:                          preferredSoftphoneGuid,
                         name:                        preferredSoftphoneSettingName,
