@@ -4,6 +4,7 @@ using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.IO.Packaging;
 using System.Linq;
+using System.Resources;
 using System.Text;
 using System.Xml.Linq;
 using DeviceFamilyFactoryPartInterface;
@@ -168,6 +169,17 @@ namespace LINK230_260.Tests
             Assert.Equal("Contoso LINK", plugin.AudioName);
             Assert.Equal(new Uri(updateUrl), ((IFirmwareUpdateFeature)plugin).FirmwareUpdateCheckUrl);
             Assert.False(((IFirmwareUpdateFeature)plugin).IsInFirmwareUpdateMode);
+            var images = new ResourceManager("LINK230_260_Part.g", typeof(FamilyFactory).Assembly);
+            foreach (var uri in new[] { plugin.ThumbnailImageUri, plugin.FullSizeImageUri })
+            {
+                var path = uri.OriginalString.Substring(uri.OriginalString.IndexOf(";component/") + ";component/".Length).ToLowerInvariant();
+                using (var stream = images.GetStream(path))
+                {
+                    var signature = new byte[8];
+                    stream.Read(signature, 0, 8);
+                    Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, signature);
+                }
+            }
         }
 
         [Theory]
