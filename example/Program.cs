@@ -79,6 +79,11 @@ namespace Example
                         {
                             var nameAndValue = change.Split(new[] { '=' }, 2);
                             var setting = plugin.Settings.SettingsGroups.SelectMany(group => group.Settings).First(s => s.Name == nameAndValue[0]);
+                            if (!setting.Enabled)
+                            {
+                                Console.Error.WriteLine("The setting '{0}' can't be changed", setting.Name);
+                                return 2;
+                            }
                             plugin.SetSetting(setting.Id, NewValue(setting.Value, nameAndValue[1]));
                         }
                         if (changes.Count > 0)
@@ -87,6 +92,11 @@ namespace Example
                         }
                         if (reset)
                         {
+                            if (!plugin.SupportsResetSettingsToDefaultValues)
+                            {
+                                Console.Error.WriteLine("The plug-in can't reset this device's settings");
+                                return 2;
+                            }
                             plugin.ResetSettingsToDefaultValues();
                         }
                         if (resetPassword)
@@ -135,6 +145,7 @@ namespace Example
             Console.WriteLine("Full size image: {0}", plugin.FullSizeImageUri);
             Console.WriteLine("Firmware update URL: {0}", firmwareUpdate.SupportsFirmwareUpdateCheckUrl ? firmwareUpdate.FirmwareUpdateCheckUrl.ToString() : "(none)");
             Console.WriteLine("In firmware update mode: {0}", firmwareUpdate.IsInFirmwareUpdateMode);
+            Console.WriteLine("Can start firmware update: {0}", firmwareUpdate.CanStartFirmwareUpdate);
         }
 
         static void PrintSettings(IDevicePlugin plugin)
@@ -147,6 +158,7 @@ namespace Example
                     Console.WriteLine("  {0}: {1}{2}{3}", setting.Name, Text(setting.Value), setting.Enabled ? "" : " [disabled]", setting.IsProtected ? " [protected]" : "");
                 }
             }
+            Console.WriteLine("Softphone in focus: {0}", plugin.SoftphoneInFocus);
         }
 
         static string Text(IBaseSettingValue value)
