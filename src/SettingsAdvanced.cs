@@ -1358,19 +1358,21 @@ namespace LINK230_260
                                             && tabPressValue != tabFunctions[11]);
                 var down = deviceSettings[crossPressGuid].Value as ListSettingValue;
                 var downValue = crossPressSettingEnabled ? down.Value : pressFunctions[0];
+                var crossPressProtected = IsParameterProtected((int)ParameterId.SB_DOWN);
+                crossPressSettingEnabled = crossPressSettingEnabled && !crossPressProtected;
                 deviceSettings[crossPressGuid] = new Setting(
                     id:                          crossPressGuid,
                     name:                        crossPressSettingName,
                     helpText:                    crossPressSettingHelp,
                     enabled:                     crossPressSettingEnabled,
-                    isProtected:                 false /* If the setting gets enabled we know it isn't protected parameterwise */,
+                    isProtected:                 crossPressProtected,
                     canInvoke:                   false,
                     includeInConfigurationFile:  oldSetting.IncludeInConfigurationFile,
                     value:                       new ListSettingValue(new List<string>(pressFunctions), downValue));
-                // The press setting is queued even if the user never touched it. This makes
-                // ApplySettings write SB_DOWN along with the new tap/confirm pair, keeping the
-                // three device parameters consistent.
-                if (!unwrittenSettingIds.Contains(crossPressGuid))
+                // Unless it is protected, the press setting is queued even if the user never
+                // touched it. This makes ApplySettings write SB_DOWN along with the new tap/confirm
+                // pair, keeping the three device parameters consistent.
+                if (!crossPressProtected && !unwrittenSettingIds.Contains(crossPressGuid))
                 {
                     unwrittenSettingIds.Add(crossPressGuid);
                 }
@@ -1383,16 +1385,18 @@ namespace LINK230_260
                                                && tabPressValue != tabFunctions[11]);
                 var down = deviceSettings[trianglePressGuid].Value as ListSettingValue;
                 var downValue = trianglePressSettingEnabled ? down.Value : pressFunctions[0];
+                var trianglePressProtected = IsParameterProtected((int)ParameterId.SB_DOWN_2);
+                trianglePressSettingEnabled = trianglePressSettingEnabled && !trianglePressProtected;
                 deviceSettings[trianglePressGuid] = new Setting(
                     id:                          trianglePressGuid,
                     name:                        trianglePressSettingName,
                     helpText:                    trianglePressSettingHelp,
                     enabled:                     trianglePressSettingEnabled,
-                    isProtected:                 false /* If the setting gets enabled we know it isn't protected parameterwise */,
+                    isProtected:                 trianglePressProtected,
                     canInvoke:                   false,
                     includeInConfigurationFile:  oldSetting.IncludeInConfigurationFile,
                     value:                       new ListSettingValue(new List<string>(pressFunctions), downValue));
-                if (!unwrittenSettingIds.Contains(trianglePressGuid))
+                if (!trianglePressProtected && !unwrittenSettingIds.Contains(trianglePressGuid))
                 {
                     unwrittenSettingIds.Add(trianglePressGuid);
                 }
@@ -1405,16 +1409,18 @@ namespace LINK230_260
                                              && tabPressValue != tabFunctions[11]);
                 var down = deviceSettings[circlePressGuid].Value as ListSettingValue;
                 var downValue = circlePressSettingEnabled ? down.Value : pressFunctions[0];
+                var circlePressProtected = IsParameterProtected((int)ParameterId.SB_DOWN_3);
+                circlePressSettingEnabled = circlePressSettingEnabled && !circlePressProtected;
                 deviceSettings[circlePressGuid] = new Setting(
                     id:                          circlePressGuid,
                     name:                        circlePressSettingName,
                     helpText:                    circlePressSettingHelp,
                     enabled:                     circlePressSettingEnabled,
-                    isProtected:                 false /* If the setting gets enabled we know it isn't protected parameterwise */,
+                    isProtected:                 circlePressProtected,
                     canInvoke:                   false,
                     includeInConfigurationFile:  oldSetting.IncludeInConfigurationFile,
                     value:                       new ListSettingValue(new List<string>(pressFunctions), downValue));
-                if (!unwrittenSettingIds.Contains(circlePressGuid))
+                if (!circlePressProtected && !unwrittenSettingIds.Contains(circlePressGuid))
                 {
                     unwrittenSettingIds.Add(circlePressGuid);
                 }

@@ -376,6 +376,18 @@ namespace LINK230_260.Tests
             plugin.UpdateSettingsFromDevice();
             Assert.Equal("Custom button 2", Value(plugin, button + " button tap action"));
             Assert.False(Find(plugin, button + " button press action").Enabled);
+
+            // A press action that the administrator protects stays locked when its tap changes.
+            path = Device(press, 6);
+            plugin = Live(Link260, path);
+            plugin.ProtectedParameterIds = new List<int> { press };
+            plugin.UpdateSettingsFromDevice();
+            Set(plugin, button + " button tap action", "Custom button 2");
+            Assert.True(Find(plugin, button + " button press action").IsProtected);
+            plugin.ApplySettings();
+            Assert.Equal("6", Stored(path, press));
+            Set(plugin, button + " button tap action", "Answer/end call");
+            Assert.False(Find(plugin, button + " button press action").Enabled);
         }
 
         [Fact]
