@@ -87,9 +87,10 @@ namespace LINK230_260
 		/// </summary>
 		internal bool ReportExceptionFromWorkerThread(Exception exception, bool critical)
 		{
-			if (exceptionFromWorkerThread != null)
+			var handler = exceptionFromWorkerThread;
+			if (handler != null)
 			{
-				exceptionFromWorkerThread(this, exception, critical);
+				handler(this, exception, critical);
 			}
 			return true;
 		}
@@ -377,6 +378,7 @@ namespace LINK230_260
 			device = jabraHidDeviceFactory.CreateInstance(id.DevicePath);
             if (device == null)
             {
+                jabraHidDeviceFactory.Dispose();
                 throw new Exception("CreateInstance could not create an instance");
             }
 
