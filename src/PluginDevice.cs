@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.Composition;
-using System.Threading;
 using JabraHidDevice;
 using DeviceApi;
 using DevicePluginInterface;
@@ -51,43 +50,14 @@ namespace LINK230_260
 			get { return settings; }
 		}
 
-		private ChangedHandler<Exception, bool> exceptionFromWorkerThread;
-		public event ChangedHandler<Exception, bool> ExceptionFromWorkerThread
-		{
-			add
-			{
-				// Lock-free subscribe: if another thread replaces the delegate between the read
-				// and the swap, CompareExchange returns the newer value and the loop retries with
-				// it, so no handler is lost.
-				ChangedHandler<Exception, bool> initialValue = exceptionFromWorkerThread;
-				ChangedHandler<Exception, bool> comparand;
-				do
-				{
-					comparand = initialValue;
-					var desired = (ChangedHandler<Exception, bool>)Delegate.Combine(comparand, value);
-					initialValue = Interlocked.CompareExchange(ref exceptionFromWorkerThread, desired, comparand);
-				} while (initialValue != comparand);
-			}
-			remove
-			{
-				// Same retry loop as add, applied to removal.
-				ChangedHandler<Exception, bool> initialValue = exceptionFromWorkerThread;
-				ChangedHandler<Exception, bool> comparand;
-				do
-				{
-					comparand = initialValue;
-					var desired = (ChangedHandler<Exception, bool>)Delegate.Remove(comparand, value);
-					initialValue = Interlocked.CompareExchange(ref exceptionFromWorkerThread, desired, comparand);
-				} while (initialValue != comparand);
-			}
-		}
+		public event ChangedHandler<Exception, bool> ExceptionFromWorkerThread;
 
 		/// <summary>
 		/// Always returns true, whether or not a handler is attached.
 		/// </summary>
 		internal bool ReportExceptionFromWorkerThread(Exception exception, bool critical)
 		{
-			var handler = exceptionFromWorkerThread;
+			var handler = ExceptionFromWorkerThread;
 			if (handler != null)
 			{
 				handler(this, exception, critical);
@@ -396,7 +366,7 @@ namespace LINK230_260
             }
 
             HasAudioName = true;
-            AudioName = device.GetStringParameter(4);
+            AudioName = device.GetStringParameter((int)ParameterId.AUDIO_NAME);
 
             /* Create device settings */
 			if (isSantanaBasic)
@@ -413,7 +383,7 @@ namespace LINK230_260
         {
             if (device != null)
             {
-                device.SetParameter(5016, new byte[16] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 });
+                device.SetParameter((int)ParameterId.PASSWORD, new byte[16] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 });
             }
         }
 
