@@ -100,8 +100,8 @@ namespace LINK230_260
             // built.
             try
             {
-                audioName = device.GetStringParameter(4, -1);
-                string sku = device.GetStringParameter(5050, -1);
+                audioName = device.GetStringParameter((int)ParameterId.AUDIO_NAME, -1);
+                string sku = device.GetStringParameter((int)ParameterId.MFG_STD_ARTICLE_NR, -1);
                 if (!string.IsNullOrEmpty(sku))
                 {
                     skuNumber = sku;
@@ -211,46 +211,46 @@ namespace LINK230_260
                 {
                     bool isProtected;
 
-                    int tone = device.GetIntegerParameter(5009, -1);
-                    isProtected = IsParameterProtected(5009);
+                    int tone = device.GetIntegerParameter((int)ParameterId.TONE, -1);
+                    isProtected = IsParameterProtected((int)ParameterId.TONE);
                     toneSettingEnabled = !isProtected;
                     // The device value is used directly as a list index; a value outside 0..2
                     // throws and is logged and rethrown below.
                     deviceSettings[toneSettingGuid] = new Setting(toneSettingGuid, toneSettingName, toneSettingHelp, toneSettingEnabled, isProtected, false, true, new ListSettingValue(new List<string>(toneSettingValueNames), toneSettingValueNames[tone]));
 
-                    int safeTone = device.GetIntegerParameter(5004, -1);
+                    int safeTone = device.GetIntegerParameter((int)ParameterId.SPEAKER_LEVEL_CONTROL, -1);
                     // The device stores the protection mode as 0, 3 or 5; this maps it to list
                     // indexes 0, 1 and 2. ApplySettings does the reverse mapping.
-                    if (safeTone == 3)
+                    if (safeTone == (int)SpeakerLevelControlParameterValue.YELLOW_ZONE_VOLUME)
                     {
                         safeTone = 1;
                     }
-                    else if (safeTone == 5)
+                    else if (safeTone == (int)SpeakerLevelControlParameterValue.GREEN_ZONE_VOLUME)
                     {
                         safeTone = 2;
                     }
-                    isProtected = IsParameterProtected(5004);
+                    isProtected = IsParameterProtected((int)ParameterId.SPEAKER_LEVEL_CONTROL);
                     safeToneEnabled = !isProtected;
                     deviceSettings[safeToneGuid] = new Setting(safeToneGuid, safeToneName, safeToneHelp, safeToneEnabled, isProtected, false, true, new ListSettingValue(new List<string>(safeToneValueNames), safeToneValueNames[safeTone]));
 
-                    int intelliToneLevel3Limit = device.GetIntegerParameter(5080, -1);
-                    isProtected = IsParameterProtected(5080);
+                    int intelliToneLevel3Limit = device.GetIntegerParameter((int)ParameterId.YELLOW_ZONE_LIMIT, -1);
+                    isProtected = IsParameterProtected((int)ParameterId.YELLOW_ZONE_LIMIT);
                     // The limit is editable only while IntelliTone (index 1) is the selected mode.
                     intelliToneLevel3LimitsEnabled = safeTone == 1 && !isProtected;
                     // dB to index: 85 dB gives (85 - 79) / 3 = 2. A value below 79 or beyond the
                     // list throws.
                     deviceSettings[intelliToneLevel3LimitsGuid] = new Setting(intelliToneLevel3LimitsGuid, intelliToneLevel3LimitsName, intelliToneLevel3LimitsHelp, intelliToneLevel3LimitsEnabled, isProtected, false, true, new ListSettingValue(new List<string>(intelliToneLevel3LimitsValueNames), intelliToneLevel3LimitsValueNames[(intelliToneLevel3Limit - 79) / 3]));
 
-                    int intelliToneLevel5Limit = device.GetIntegerParameter(4016, -1);
-                    isProtected = IsParameterProtected(4016);
+                    int intelliToneLevel5Limit = device.GetIntegerParameter((int)ParameterId.GREEN_ZONE_LIMIT, -1);
+                    isProtected = IsParameterProtected((int)ParameterId.GREEN_ZONE_LIMIT);
                     // The G.616 limit is editable only while index 2 is the selected mode.
                     intelliToneLevel5LimitsEnabled = safeTone == 2 && !isProtected;
                     deviceSettings[intelliToneLevel5LimitsGuid] = new Setting(intelliToneLevel5LimitsGuid, intelliToneLevel5LimitsName, intelliToneLevel5LimitsHelp, intelliToneLevel5LimitsEnabled, isProtected, false, true, new ListSettingValue(new List<string>(intelliToneLevel5LimitsValueNames), intelliToneLevel5LimitsValueNames[(intelliToneLevel5Limit - 79) / 3]));
 
                     if (device.FirmwareVersion >= assetTagFirmwareVersion)
                     {
-                        string assetTag = device.GetStringParameter(4021, -1);
-                        isProtected = IsParameterProtected(4021);
+                        string assetTag = device.GetStringParameter((int)ParameterId.ASSET_TAG, -1);
+                        isProtected = IsParameterProtected((int)ParameterId.ASSET_TAG);
                         assetTagEnabled = !isProtected;
                         deviceSettings[assetTagGuid] = new Setting(assetTagGuid, assetTagSettingName, assetTagSettingHelp, assetTagEnabled, isProtected, false, true, new TextSettingValue(assetTag, assetTagMinLengthInBytes, assetTagMaxLengthInBytes, assetTagRegex, assetTagRegexErrorMessage));
                     }
@@ -283,14 +283,14 @@ namespace LINK230_260
                     // Starts the device's reset to defaults, then polls every 500 ms while the
                     // parameter reads 0. A read failure ends the wait without an error, and the
                     // values are read back below anyway.
-                    device.SetParameter(5048, 1, -1);
+                    device.SetParameter((int)ParameterId.SETTINGS_DEFAULTS, 1, -1);
                     try
                     {
                         do
                         {
                             Thread.Sleep(500);
                         }
-                        while (device.GetIntegerParameter(5048, -1) == 0);
+                        while (device.GetIntegerParameter((int)ParameterId.SETTINGS_DEFAULTS, -1) == 0);
                     }
                     catch (Exception)
                     {
@@ -344,7 +344,7 @@ namespace LINK230_260
                         // The position of the selected text in the list is the value the device
                         // expects, so the list order must match the device order.
                         int toneIndex = Array.FindIndex(tone.Values.ToArray(), v => v == tone.Value);
-                        device.SetParameter(5009, toneIndex, -1);
+                        device.SetParameter((int)ParameterId.TONE, toneIndex, -1);
                         unwrittenSettingIds.Remove(toneSettingGuid);
                     }
 
@@ -353,16 +353,16 @@ namespace LINK230_260
                         ListSettingValue safeTone = deviceSettings[safeToneGuid].Value as ListSettingValue;
                         // Any selection other than index 1 or 2 is written as 0, the basic
                         // protection.
-                        int safeToneValue = 0;
+                        int safeToneValue = (int)SpeakerLevelControlParameterValue.RED_ZONE_BASIC;
                         if (safeTone.Value == safeTone.Values[1])
                         {
-                            safeToneValue = 3;
+                            safeToneValue = (int)SpeakerLevelControlParameterValue.YELLOW_ZONE_VOLUME;
                         }
                         else if (safeTone.Value == safeTone.Values[2])
                         {
-                            safeToneValue = 5;
+                            safeToneValue = (int)SpeakerLevelControlParameterValue.GREEN_ZONE_VOLUME;
                         }
-                        device.SetParameter(5004, safeToneValue, -1);
+                        device.SetParameter((int)ParameterId.SPEAKER_LEVEL_CONTROL, safeToneValue, -1);
                         unwrittenSettingIds.Remove(safeToneGuid);
                     }
 
@@ -371,7 +371,7 @@ namespace LINK230_260
                         ListSettingValue intelliTone = deviceSettings[intelliToneLevel3LimitsGuid].Value as ListSettingValue;
                         int intelliToneIndex = Array.FindIndex(intelliTone.Values.ToArray(), v => v == intelliTone.Value);
                         // Index to dB: index 3 gives 79 + 9 = 88 dB.
-                        device.SetParameter(5080, 79 + intelliToneIndex * 3, -1);
+                        device.SetParameter((int)ParameterId.YELLOW_ZONE_LIMIT, 79 + intelliToneIndex * 3, -1);
                         unwrittenSettingIds.Remove(intelliToneLevel3LimitsGuid);
                     }
 
@@ -379,14 +379,14 @@ namespace LINK230_260
                     {
                         ListSettingValue australianAcoustic = deviceSettings[intelliToneLevel5LimitsGuid].Value as ListSettingValue;
                         int australianAcousticIndex = Array.FindIndex(australianAcoustic.Values.ToArray(), v => v == australianAcoustic.Value);
-                        device.SetParameter(4016, 79 + australianAcousticIndex * 3, -1);
+                        device.SetParameter((int)ParameterId.GREEN_ZONE_LIMIT, 79 + australianAcousticIndex * 3, -1);
                         unwrittenSettingIds.Remove(intelliToneLevel5LimitsGuid);
                     }
 
                     if (unwrittenSettingIds.Contains(assetTagGuid))
                     {
                         TextSettingValue assetTag = deviceSettings[assetTagGuid].Value as TextSettingValue;
-                        device.SetParameter(4021, assetTag.Value, -1);
+                        device.SetParameter((int)ParameterId.ASSET_TAG, assetTag.Value, -1);
                         unwrittenSettingIds.Remove(assetTagGuid);
                     }
                 }
@@ -424,12 +424,12 @@ namespace LINK230_260
             {
                 ListSettingValue safeTone = newValue as ListSettingValue;
 
-                bool isProtected = IsParameterProtected(5080);
+                bool isProtected = IsParameterProtected((int)ParameterId.YELLOW_ZONE_LIMIT);
                 intelliToneLevel3LimitsEnabled = safeTone.Value == safeTone.Values[1] && !isProtected;
                 ListSettingValue level3Value = deviceSettings[intelliToneLevel3LimitsGuid].Value as ListSettingValue;
                 deviceSettings[intelliToneLevel3LimitsGuid] = new Setting(intelliToneLevel3LimitsGuid, intelliToneLevel3LimitsName, intelliToneLevel3LimitsHelp, intelliToneLevel3LimitsEnabled, isProtected, false, oldSetting.IncludeInConfigurationFile, new ListSettingValue(new List<string>(intelliToneLevel3LimitsValueNames), level3Value.Value));
 
-                isProtected = IsParameterProtected(4016);
+                isProtected = IsParameterProtected((int)ParameterId.GREEN_ZONE_LIMIT);
                 intelliToneLevel5LimitsEnabled = safeTone.Value == safeTone.Values[2] && !isProtected;
                 ListSettingValue level5Value = deviceSettings[intelliToneLevel5LimitsGuid].Value as ListSettingValue;
                 deviceSettings[intelliToneLevel5LimitsGuid] = new Setting(intelliToneLevel5LimitsGuid, intelliToneLevel5LimitsName, intelliToneLevel5LimitsHelp, intelliToneLevel5LimitsEnabled, isProtected, false, oldSetting.IncludeInConfigurationFile, new ListSettingValue(new List<string>(intelliToneLevel5LimitsValueNames), level5Value.Value));
@@ -444,7 +444,7 @@ namespace LINK230_260
             try
             {
                 // Any non-zero byte means a password is set; an all-zero or empty array does not.
-                foreach (byte passwordByte in device.GetByteArrayParameter(5016, -1))
+                foreach (byte passwordByte in device.GetByteArrayParameter((int)ParameterId.PASSWORD, -1))
                 {
                     if (passwordByte != 0)
                     {

@@ -1,6 +1,6 @@
 // Stand-in for the HID device library's device API, which can't be had: the device interface
-// and the parameter and command ids that the plug-in uses. The ids that SettingsBasic.cs and
-// PluginDevice.cs write as literals keep those values; the others are chosen here.
+// and the parameter and command ids that the plug-in uses. The parameter ids below 5100 and the
+// SafeTone codes are the device's own numbers; the other ids are chosen here.
 using System;
 
 namespace DeviceApi
