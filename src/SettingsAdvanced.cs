@@ -14,16 +14,16 @@ namespace LINK230_260
 {
     class SettingsAdvanced : SettingsBase
     {
-        #region contants
+        #region constants
 
-        static readonly string[] tabFunctions = new string[] { "No function", "Answer/end call", "Mute microphone", "Mute speaker and mic", "Hold/resume call", "Reject incoming call", "Redial last number",
+        static readonly string[] tapFunctions = new string[] { "No function", "Answer/end call", "Mute microphone", "Mute speaker and mic", "Hold/resume call", "Reject incoming call", "Redial last number",
                                                                "Dial voice mail", "Speed dial", "Custom button 1", "Custom button 2", "Custom button 3" };
 
         /// <summary>
         /// The press lists use only the first nine tap labels. Custom buttons can be assigned only
         /// through the tap action.
         /// </summary>
-        static readonly string[] pressFunctions = new string[] { tabFunctions[0], tabFunctions[1], tabFunctions[2], tabFunctions[3], tabFunctions[4], tabFunctions[5], tabFunctions[6], tabFunctions[7], tabFunctions[8] };
+        static readonly string[] pressFunctions = new string[] { tapFunctions[0], tapFunctions[1], tapFunctions[2], tapFunctions[3], tapFunctions[4], tapFunctions[5], tapFunctions[6], tapFunctions[7], tapFunctions[8] };
 
         /// <summary>
         /// Numeric codes used by the device firmware. The gaps in the numbering are intentional and
@@ -369,7 +369,7 @@ namespace LINK230_260
                     value:                       new TextSettingValue("", assetTagMinLengthInBytes, assetTagMaxLengthInBytes, "", ""));
             }
 
-            var preferredSoftphoneSettingGuidValues = availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
+            var softphoneNames = availableSoftphoneInfos.Select(softphoneInfo => softphoneInfo.Name).ToList();
             deviceSettings[preferredSoftphoneGuid] = new Setting(
                 id:                           preferredSoftphoneGuid,
                 name:                         preferredSoftphoneSettingName,
@@ -378,7 +378,7 @@ namespace LINK230_260
                 isProtected:                  false,
                 canInvoke:                    false,
                 includeInConfigurationFile:   true,
-                value:                        new ListSettingValue(new List<string>(preferredSoftphoneSettingGuidValues), preferredSoftphoneSettingGuidValues[0]));
+                value:                        new ListSettingValue(new List<string>(softphoneNames), softphoneNames[0]));
 
             deviceSettings[crossTapGuid] = new Setting(
                 id:                           crossTapGuid,
@@ -388,7 +388,7 @@ namespace LINK230_260
                 isProtected:                  false,
                 canInvoke:                    false,
                 includeInConfigurationFile:   true,
-                value:                        new ListSettingValue(new List<string>(tabFunctions), tabFunctions[0]));
+                value:                        new ListSettingValue(new List<string>(tapFunctions), tapFunctions[0]));
             deviceSettings[crossPressGuid] = new Setting(
                 id:                           crossPressGuid,
                 name:                         crossPressSettingName,
@@ -406,7 +406,7 @@ namespace LINK230_260
                 isProtected:                  false,
                 canInvoke:                    false,
                 includeInConfigurationFile:   true,
-                value:                        new ListSettingValue(new List<string>(tabFunctions), tabFunctions[0]));
+                value:                        new ListSettingValue(new List<string>(tapFunctions), tapFunctions[0]));
             deviceSettings[trianglePressGuid] = new Setting(
                 id:                           trianglePressGuid,
                 name:                         trianglePressSettingName,
@@ -451,7 +451,7 @@ namespace LINK230_260
                 isProtected:                  false,
                 canInvoke:                    false,
                 includeInConfigurationFile:   true,
-                value:                        new ListSettingValue(new List<string>(tabFunctions), tabFunctions[0]));
+                value:                        new ListSettingValue(new List<string>(tapFunctions), tapFunctions[0]));
             deviceSettings[circlePressGuid] = new Setting(
                 id:                           circlePressGuid,
                 name:                         circlePressSettingName,
@@ -592,7 +592,7 @@ namespace LINK230_260
                             device.SetParameter((int)ParameterId.TARGET_SOFTPHONE_GUID, spGuid.ToString());
                         }
 
-                        var preferredSoftphoneSettingGuidValues = availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
+                        var softphoneNames = availableSoftphoneInfos.Select(softphoneInfo => softphoneInfo.Name).ToList();
                         var preferredSoftphoneInfo = availableSoftphoneInfos.Where(softphoneInfo => spGuid.Equals(softphoneInfo.Id)).FirstOrDefault();
                         var preferredSoftphoneName = preferredSoftphoneInfo != null ? preferredSoftphoneInfo.Name : availableSoftphoneInfos[0].Name;
                         deviceSettings[preferredSoftphoneGuid] = new Setting(
@@ -603,7 +603,7 @@ namespace LINK230_260
                             isProtected:                 false,
                             canInvoke:                   false,
                             includeInConfigurationFile:  true,
-                            value:                      new ListSettingValue(preferredSoftphoneSettingGuidValues, preferredSoftphoneName));
+                            value:                      new ListSettingValue(softphoneNames, preferredSoftphoneName));
 
                         UpdateSettingsGroups();
 
@@ -791,7 +791,7 @@ namespace LINK230_260
                     // aborts the whole refresh through the outer catch.
                     var spGuidString = device.GetStringParameter((int)ParameterId.TARGET_SOFTPHONE_GUID);
                     var spGuid = new Guid(spGuidString);
-                    var preferredSoftphoneSettingGuidValues = availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
+                    var softphoneNames = availableSoftphoneInfos.Select(softphoneInfo => softphoneInfo.Name).ToList();
                     var preferredSoftphoneInfo = availableSoftphoneInfos.Where(softphoneInfo => spGuid.Equals(softphoneInfo.Id)).FirstOrDefault();
                     var preferredSoftphoneName = preferredSoftphoneInfo != null ? preferredSoftphoneInfo.Name : availableSoftphoneInfos[0].Name;
                     preferredSoftphoneSettingEnabled = true;
@@ -803,7 +803,7 @@ namespace LINK230_260
                         isProtected:                 false,
                         canInvoke:                   false,
                         includeInConfigurationFile:  true,
-                        value:                       new ListSettingValue(preferredSoftphoneSettingGuidValues, preferredSoftphoneName));
+                        value:                       new ListSettingValue(softphoneNames, preferredSoftphoneName));
                     // Notifies listeners only when the focused softphone actually changes.
                     if (pluginDevice.SoftphoneInFocus != spGuid)
                     {
@@ -831,7 +831,7 @@ namespace LINK230_260
                             isProtected:                 crossTapProtected,
                             canInvoke:                   false,
                             includeInConfigurationFile:  true,
-                            value:                       new ListSettingValue(new List<string>(tabFunctions), CustomButtonInt2String(crossTap)));
+                            value:                       new ListSettingValue(new List<string>(tapFunctions), CustomButtonInt2String(crossTap)));
                         bool crossPressProtected = IsParameterProtected((int)ParameterId.SB_DOWN);
                         crossPressSettingEnabled = !crossPressProtected;
                         deviceSettings[crossPressGuid] = new Setting(
@@ -858,14 +858,14 @@ namespace LINK230_260
                             isProtected:                 crossTapProtected,
                             canInvoke:                   false,
                             includeInConfigurationFile:  true,
-                            value:                       new ListSettingValue(new List<string>(tabFunctions), CustomButtonInt2String(crossDownConfirm)));
+                            value:                       new ListSettingValue(new List<string>(tapFunctions), CustomButtonInt2String(crossDownConfirm)));
                         bool crossPressProtected = IsParameterProtected((int)ParameterId.SB_DOWN);
                         // The press action stays editable only if the confirm code is not one of
-                        // the three custom-button labels (tabFunctions[9..11]). It is shown as "No
+                        // the three custom-button labels (tapFunctions[9..11]). It is shown as "No
                         // function" whatever SB_DOWN holds.
-                        crossPressSettingEnabled = !crossPressProtected && (CustomButtonInt2String(crossDownConfirm) != tabFunctions[9]
-                                                                            && CustomButtonInt2String(crossDownConfirm) != tabFunctions[10]
-                                                                            && CustomButtonInt2String(crossDownConfirm) != tabFunctions[11]);
+                        crossPressSettingEnabled = !crossPressProtected && (CustomButtonInt2String(crossDownConfirm) != tapFunctions[9]
+                                                                            && CustomButtonInt2String(crossDownConfirm) != tapFunctions[10]
+                                                                            && CustomButtonInt2String(crossDownConfirm) != tapFunctions[11]);
                         deviceSettings[crossPressGuid] = new Setting(
                             id:                          crossPressGuid,
                             name:                        crossPressSettingName,
@@ -891,7 +891,7 @@ namespace LINK230_260
                             isProtected:                 triangleTapProtected,
                             canInvoke:                   false,
                             includeInConfigurationFile:  true,
-                            value:                       new ListSettingValue(new List<string>(tabFunctions), CustomButtonInt2String(triangleTap)));
+                            value:                       new ListSettingValue(new List<string>(tapFunctions), CustomButtonInt2String(triangleTap)));
                         bool trianglePressProtected = IsParameterProtected((int)ParameterId.SB_DOWN_2);
                         trianglePressSettingEnabled = !trianglePressProtected;
                         deviceSettings[trianglePressGuid] = new Setting(
@@ -916,11 +916,11 @@ namespace LINK230_260
                             isProtected:                 triangleTapProtected,
                             canInvoke:                   false,
                             includeInConfigurationFile:  true,
-                            value:                       new ListSettingValue(new List<string>(tabFunctions), CustomButtonInt2String(triangleDownConfirm)));
+                            value:                       new ListSettingValue(new List<string>(tapFunctions), CustomButtonInt2String(triangleDownConfirm)));
                         bool trianglePressProtected = IsParameterProtected((int)ParameterId.SB_DOWN_2);
-                        trianglePressSettingEnabled = !trianglePressProtected && (CustomButtonInt2String(triangleDownConfirm) != tabFunctions[9]
-                                                                                  && CustomButtonInt2String(triangleDownConfirm) != tabFunctions[10]
-                                                                                  && CustomButtonInt2String(triangleDownConfirm) != tabFunctions[11]);
+                        trianglePressSettingEnabled = !trianglePressProtected && (CustomButtonInt2String(triangleDownConfirm) != tapFunctions[9]
+                                                                                  && CustomButtonInt2String(triangleDownConfirm) != tapFunctions[10]
+                                                                                  && CustomButtonInt2String(triangleDownConfirm) != tapFunctions[11]);
                         deviceSettings[trianglePressGuid] = new Setting(
                             id:                          trianglePressGuid,
                             name:                        trianglePressSettingName,
@@ -946,7 +946,7 @@ namespace LINK230_260
                             isProtected:                 circleTapProtected,
                             canInvoke:                   false,
                             includeInConfigurationFile:  true,
-                            value:                       new ListSettingValue(new List<string>(tabFunctions), CustomButtonInt2String(circleTap)));
+                            value:                       new ListSettingValue(new List<string>(tapFunctions), CustomButtonInt2String(circleTap)));
                         bool circlePressProtected = IsParameterProtected((int)ParameterId.SB_DOWN_3);
                         circlePressSettingEnabled = !circlePressProtected;
                         deviceSettings[circlePressGuid] = new Setting(
@@ -971,11 +971,11 @@ namespace LINK230_260
                             isProtected:                 circleTapProtected,
                             canInvoke:                   false,
                             includeInConfigurationFile:  true,
-                            value:                       new ListSettingValue(new List<string>(tabFunctions), CustomButtonInt2String(circleDownConfirm)));
+                            value:                       new ListSettingValue(new List<string>(tapFunctions), CustomButtonInt2String(circleDownConfirm)));
                         bool circlePressProtected = IsParameterProtected((int)ParameterId.SB_DOWN_3);
-                        circlePressSettingEnabled = !circlePressProtected && (CustomButtonInt2String(circleDownConfirm) != tabFunctions[9]
-                                                                              && CustomButtonInt2String(circleDownConfirm) != tabFunctions[10]
-                                                                              && CustomButtonInt2String(circleDownConfirm) != tabFunctions[11]);
+                        circlePressSettingEnabled = !circlePressProtected && (CustomButtonInt2String(circleDownConfirm) != tapFunctions[9]
+                                                                              && CustomButtonInt2String(circleDownConfirm) != tapFunctions[10]
+                                                                              && CustomButtonInt2String(circleDownConfirm) != tapFunctions[11]);
                         deviceSettings[circlePressGuid] = new Setting(
                             id:                          circlePressGuid,
                             name:                        circlePressSettingName,
@@ -1154,55 +1154,55 @@ namespace LINK230_260
                     // on the next read.
                     if (unwrittenSettingIds.Contains(crossTapGuid))
                     {
-                        var tabPress = deviceSettings[crossTapGuid].Value as ListSettingValue;
-                        int intTabPress, down;
-                        String2CustomButton(tabPress.Value, out intTabPress, out down);
-                        device.SetParameter((int)ParameterId.SB_TAP_PRESS, intTabPress);
+                        var tapPress = deviceSettings[crossTapGuid].Value as ListSettingValue;
+                        int intTapPress, down;
+                        String2CustomButton(tapPress.Value, out intTapPress, out down);
+                        device.SetParameter((int)ParameterId.SB_TAP_PRESS, intTapPress);
                         device.SetParameter((int)ParameterId.SB_DOWN_CONFIRM, down);
                         unwrittenSettingIds.Remove(crossTapGuid);
                     }
                     if (unwrittenSettingIds.Contains(crossPressGuid))
                     {
                         var down = deviceSettings[crossPressGuid].Value as ListSettingValue;
-                        int intTabPress, intDown;
-                        String2CustomButton(down.Value, out intTabPress, out intDown);
+                        int intTapPress, intDown;
+                        String2CustomButton(down.Value, out intTapPress, out intDown);
                         // Only the first output is used for a press action. pressFunctions holds
                         // no custom-button labels, so the second output is always SB_NONE here.
-                        device.SetParameter((int)ParameterId.SB_DOWN, intTabPress);
+                        device.SetParameter((int)ParameterId.SB_DOWN, intTapPress);
                         unwrittenSettingIds.Remove(crossPressGuid);
                     }
                     if (unwrittenSettingIds.Contains(triangleTapGuid))
                     {
-                        var tabPress = deviceSettings[triangleTapGuid].Value as ListSettingValue;
-                        int intTabPress, down;
-                        String2CustomButton(tabPress.Value, out intTabPress, out down);
-                        device.SetParameter((int)ParameterId.SB_TAP_PRESS_2, intTabPress);
+                        var tapPress = deviceSettings[triangleTapGuid].Value as ListSettingValue;
+                        int intTapPress, down;
+                        String2CustomButton(tapPress.Value, out intTapPress, out down);
+                        device.SetParameter((int)ParameterId.SB_TAP_PRESS_2, intTapPress);
                         device.SetParameter((int)ParameterId.SB_DOWN_2_CONFIRM, down);
                         unwrittenSettingIds.Remove(triangleTapGuid);
                     }
                     if (unwrittenSettingIds.Contains(trianglePressGuid))
                     {
                         var down = deviceSettings[trianglePressGuid].Value as ListSettingValue;
-                        int intTabPress, intDown;
-                        String2CustomButton(down.Value, out intTabPress, out intDown);
-                        device.SetParameter((int)ParameterId.SB_DOWN_2, intTabPress);
+                        int intTapPress, intDown;
+                        String2CustomButton(down.Value, out intTapPress, out intDown);
+                        device.SetParameter((int)ParameterId.SB_DOWN_2, intTapPress);
                         unwrittenSettingIds.Remove(trianglePressGuid);
                     }
                     if (unwrittenSettingIds.Contains(circleTapGuid))
                     {
-                        var tabPress = deviceSettings[circleTapGuid].Value as ListSettingValue;
-                        int intTabPress, down;
-                        String2CustomButton(tabPress.Value, out intTabPress, out down);
-                        device.SetParameter((int)ParameterId.SB_TAP_PRESS_3, intTabPress);
+                        var tapPress = deviceSettings[circleTapGuid].Value as ListSettingValue;
+                        int intTapPress, down;
+                        String2CustomButton(tapPress.Value, out intTapPress, out down);
+                        device.SetParameter((int)ParameterId.SB_TAP_PRESS_3, intTapPress);
                         device.SetParameter((int)ParameterId.SB_DOWN_3_CONFIRM, down);
                         unwrittenSettingIds.Remove(circleTapGuid);
                     }
                     if (unwrittenSettingIds.Contains(circlePressGuid))
                     {
                         var down = deviceSettings[circlePressGuid].Value as ListSettingValue;
-                        int intTabPress, intDown;
-                        String2CustomButton(down.Value, out intTabPress, out intDown);
-                        device.SetParameter((int)ParameterId.SB_DOWN_3, intTabPress);
+                        int intTapPress, intDown;
+                        String2CustomButton(down.Value, out intTapPress, out intDown);
+                        device.SetParameter((int)ParameterId.SB_DOWN_3, intTapPress);
                         unwrittenSettingIds.Remove(circlePressGuid);
                     }
                     if (unwrittenSettingIds.Contains(voiceNumberSettingGuid))
@@ -1352,10 +1352,10 @@ namespace LINK230_260
             // disables the press setting and resets it to "No function".
             if (id == crossTapGuid)
             {
-                var tabPressValue = (newValue as ListSettingValue).Value;
-                crossPressSettingEnabled = (tabPressValue != tabFunctions[9]
-                                            && tabPressValue != tabFunctions[10]
-                                            && tabPressValue != tabFunctions[11]);
+                var tapPressValue = (newValue as ListSettingValue).Value;
+                crossPressSettingEnabled = (tapPressValue != tapFunctions[9]
+                                            && tapPressValue != tapFunctions[10]
+                                            && tapPressValue != tapFunctions[11]);
                 var down = deviceSettings[crossPressGuid].Value as ListSettingValue;
                 var downValue = crossPressSettingEnabled ? down.Value : pressFunctions[0];
                 var crossPressProtected = IsParameterProtected((int)ParameterId.SB_DOWN);
@@ -1379,10 +1379,10 @@ namespace LINK230_260
             }
             if (id == triangleTapGuid)
             {
-                var tabPressValue = (newValue as ListSettingValue).Value;
-                trianglePressSettingEnabled = (tabPressValue != tabFunctions[9]
-                                               && tabPressValue != tabFunctions[10]
-                                               && tabPressValue != tabFunctions[11]);
+                var tapPressValue = (newValue as ListSettingValue).Value;
+                trianglePressSettingEnabled = (tapPressValue != tapFunctions[9]
+                                               && tapPressValue != tapFunctions[10]
+                                               && tapPressValue != tapFunctions[11]);
                 var down = deviceSettings[trianglePressGuid].Value as ListSettingValue;
                 var downValue = trianglePressSettingEnabled ? down.Value : pressFunctions[0];
                 var trianglePressProtected = IsParameterProtected((int)ParameterId.SB_DOWN_2);
@@ -1403,10 +1403,10 @@ namespace LINK230_260
             }
             if (id == circleTapGuid)
             {
-                var tabPressValue = (newValue as ListSettingValue).Value;
-                circlePressSettingEnabled = (tabPressValue != tabFunctions[9]
-                                             && tabPressValue != tabFunctions[10]
-                                             && tabPressValue != tabFunctions[11]);
+                var tapPressValue = (newValue as ListSettingValue).Value;
+                circlePressSettingEnabled = (tapPressValue != tapFunctions[9]
+                                             && tapPressValue != tapFunctions[10]
+                                             && tapPressValue != tapFunctions[11]);
                 var down = deviceSettings[circlePressGuid].Value as ListSettingValue;
                 var downValue = circlePressSettingEnabled ? down.Value : pressFunctions[0];
                 var circlePressProtected = IsParameterProtected((int)ParameterId.SB_DOWN_3);
@@ -1592,18 +1592,18 @@ namespace LINK230_260
         {
             switch ((SoftbuttonFunctions)but)
             {
-                case SoftbuttonFunctions.SB_NONE:                return tabFunctions[0];
-                case SoftbuttonFunctions.SB_HOOK_SWITCH:         return tabFunctions[1];
-                case SoftbuttonFunctions.SB_PHONE_MUTE:          return tabFunctions[2];
-                case SoftbuttonFunctions.SB_ALL_MUTE:            return tabFunctions[3];
-                case SoftbuttonFunctions.SB_FLASH:               return tabFunctions[4];
-                case SoftbuttonFunctions.SB_REJECT:              return tabFunctions[5];
-                case SoftbuttonFunctions.SB_REDIAL:              return tabFunctions[6];
-                case SoftbuttonFunctions.SB_VOICE_MAIL:          return tabFunctions[7];
-                case SoftbuttonFunctions.SB_SPEED_DIAL:          return tabFunctions[8];
-                case SoftbuttonFunctions.SB_BUTTON_1:            return tabFunctions[9];
-                case SoftbuttonFunctions.SB_BUTTON_2:            return tabFunctions[10];
-                case SoftbuttonFunctions.SB_BUTTON_3:            return tabFunctions[11];
+                case SoftbuttonFunctions.SB_NONE:                return tapFunctions[0];
+                case SoftbuttonFunctions.SB_HOOK_SWITCH:         return tapFunctions[1];
+                case SoftbuttonFunctions.SB_PHONE_MUTE:          return tapFunctions[2];
+                case SoftbuttonFunctions.SB_ALL_MUTE:            return tapFunctions[3];
+                case SoftbuttonFunctions.SB_FLASH:               return tapFunctions[4];
+                case SoftbuttonFunctions.SB_REJECT:              return tapFunctions[5];
+                case SoftbuttonFunctions.SB_REDIAL:              return tapFunctions[6];
+                case SoftbuttonFunctions.SB_VOICE_MAIL:          return tapFunctions[7];
+                case SoftbuttonFunctions.SB_SPEED_DIAL:          return tapFunctions[8];
+                case SoftbuttonFunctions.SB_BUTTON_1:            return tapFunctions[9];
+                case SoftbuttonFunctions.SB_BUTTON_2:            return tapFunctions[10];
+                case SoftbuttonFunctions.SB_BUTTON_3:            return tapFunctions[11];
                 
                 default:                                            return pressFunctions[(int)SoftbuttonFunctions.SB_NONE];
             }
@@ -1615,23 +1615,23 @@ namespace LINK230_260
         /// goes to the first output with the second output set to SB_NONE. For example, "Custom
         /// button 2" gives (0, 14) and "Redial last number" gives (6, 0).
         /// </summary>
-        private void String2CustomButton(string text, out int tabPress, out int down)
+        private void String2CustomButton(string text, out int tapPress, out int down)
         {
-            if (text == tabFunctions[0])              { tabPress = (int)SoftbuttonFunctions.SB_NONE;          down = (int)SoftbuttonFunctions.SB_NONE; return; }
-            if (text == tabFunctions[1])              { tabPress = (int)SoftbuttonFunctions.SB_HOOK_SWITCH;   down = (int)SoftbuttonFunctions.SB_NONE; return; }
-            if (text == tabFunctions[2])              { tabPress = (int)SoftbuttonFunctions.SB_PHONE_MUTE;    down = (int)SoftbuttonFunctions.SB_NONE; return; }
-            if (text == tabFunctions[3])              { tabPress = (int)SoftbuttonFunctions.SB_ALL_MUTE;      down = (int)SoftbuttonFunctions.SB_NONE; return; }
-            if (text == tabFunctions[4])              { tabPress = (int)SoftbuttonFunctions.SB_FLASH;         down = (int)SoftbuttonFunctions.SB_NONE; return; }
-            if (text == tabFunctions[5])              { tabPress = (int)SoftbuttonFunctions.SB_REJECT;        down = (int)SoftbuttonFunctions.SB_NONE; return; }
-            if (text == tabFunctions[6])              { tabPress = (int)SoftbuttonFunctions.SB_REDIAL;        down = (int)SoftbuttonFunctions.SB_NONE; return; }
-            if (text == tabFunctions[7])              { tabPress = (int)SoftbuttonFunctions.SB_VOICE_MAIL;    down = (int)SoftbuttonFunctions.SB_NONE; return; }
-            if (text == tabFunctions[8])              { tabPress = (int)SoftbuttonFunctions.SB_SPEED_DIAL;    down = (int)SoftbuttonFunctions.SB_NONE; return; }
-            if (text == tabFunctions[9])              { tabPress = (int)SoftbuttonFunctions.SB_NONE;          down = (int)SoftbuttonFunctions.SB_BUTTON_1; return; }
-            if (text == tabFunctions[10])             { tabPress = (int)SoftbuttonFunctions.SB_NONE;          down = (int)SoftbuttonFunctions.SB_BUTTON_2; return; }
-            if (text == tabFunctions[11])             { tabPress = (int)SoftbuttonFunctions.SB_NONE;          down = (int)SoftbuttonFunctions.SB_BUTTON_3; return; }
+            if (text == tapFunctions[0])              { tapPress = (int)SoftbuttonFunctions.SB_NONE;          down = (int)SoftbuttonFunctions.SB_NONE; return; }
+            if (text == tapFunctions[1])              { tapPress = (int)SoftbuttonFunctions.SB_HOOK_SWITCH;   down = (int)SoftbuttonFunctions.SB_NONE; return; }
+            if (text == tapFunctions[2])              { tapPress = (int)SoftbuttonFunctions.SB_PHONE_MUTE;    down = (int)SoftbuttonFunctions.SB_NONE; return; }
+            if (text == tapFunctions[3])              { tapPress = (int)SoftbuttonFunctions.SB_ALL_MUTE;      down = (int)SoftbuttonFunctions.SB_NONE; return; }
+            if (text == tapFunctions[4])              { tapPress = (int)SoftbuttonFunctions.SB_FLASH;         down = (int)SoftbuttonFunctions.SB_NONE; return; }
+            if (text == tapFunctions[5])              { tapPress = (int)SoftbuttonFunctions.SB_REJECT;        down = (int)SoftbuttonFunctions.SB_NONE; return; }
+            if (text == tapFunctions[6])              { tapPress = (int)SoftbuttonFunctions.SB_REDIAL;        down = (int)SoftbuttonFunctions.SB_NONE; return; }
+            if (text == tapFunctions[7])              { tapPress = (int)SoftbuttonFunctions.SB_VOICE_MAIL;    down = (int)SoftbuttonFunctions.SB_NONE; return; }
+            if (text == tapFunctions[8])              { tapPress = (int)SoftbuttonFunctions.SB_SPEED_DIAL;    down = (int)SoftbuttonFunctions.SB_NONE; return; }
+            if (text == tapFunctions[9])              { tapPress = (int)SoftbuttonFunctions.SB_NONE;          down = (int)SoftbuttonFunctions.SB_BUTTON_1; return; }
+            if (text == tapFunctions[10])             { tapPress = (int)SoftbuttonFunctions.SB_NONE;          down = (int)SoftbuttonFunctions.SB_BUTTON_2; return; }
+            if (text == tapFunctions[11])             { tapPress = (int)SoftbuttonFunctions.SB_NONE;          down = (int)SoftbuttonFunctions.SB_BUTTON_3; return; }
 
             // Text that matches no label is written as no function in both outputs.
-            tabPress = down = 0;
+            tapPress = down = 0;
         }
 
         /// <summary>
