@@ -694,7 +694,7 @@ namespace LINK230_260
                     var reminderToneVolume = device.GetIntegerParameter((int)ParameterId.REMINDER_TONE_VOLUME);
                     // The device stores a volume rather than a flag. Any non-zero volume counts as
                     // enabled.
-                    var enableMute = (reminderToneVolume > 0 ? true : false);
+                    var enableMute = reminderToneVolume > 0;
                     bool enableMuteProtected = IsParameterProtected((int)ParameterId.REMINDER_TONE_VOLUME);
                     enableMuteSettingEnabled = !enableMuteProtected;
                     deviceSettings[enableMuteGuid] = new Setting(
@@ -708,7 +708,7 @@ namespace LINK230_260
                         value:                        new BoolSettingValue(enableMute));
 
                     var buttonSoundsVolume = device.GetIntegerParameter((int)ParameterId.BUTTON_SOUNDS_VOLUME);
-                    var enableButtonSounds = (buttonSoundsVolume > 0 ? true : false);
+                    var enableButtonSounds = buttonSoundsVolume > 0;
                     bool enableButtonSoundsProtected = IsParameterProtected((int)ParameterId.BUTTON_SOUNDS_VOLUME);
                     enableButtonSoundsSettingEnabled = !enableButtonSoundsProtected;
                     deviceSettings[enableButtonSoundsGuid] = new Setting(
@@ -755,7 +755,7 @@ namespace LINK230_260
                         isProtected:                 yellowZoneLimitProtected,
                         canInvoke:                   false,
                         includeInConfigurationFile:  true,
-                        value:                       new ListSettingValue(new List<string>(intelliToneLevel3LimitsSettingsValue), intelliToneLevel3LimitsSettingsValue[(yellowZoneLimit - 79) / 3]));
+                        value:                       new ListSettingValue(new List<string>(intelliToneLevel3LimitsSettingsValue), intelliToneLevel3LimitsSettingsValue[(yellowZoneLimit - minimumDB) / deltaDB]));
 
                     var greenZoneLimit = device.GetIntegerParameter((int)ParameterId.GREEN_ZONE_LIMIT);
                     bool greenZoneLevelProtected = IsParameterProtected((int)ParameterId.GREEN_ZONE_LIMIT);
@@ -768,7 +768,7 @@ namespace LINK230_260
                         isProtected:                 greenZoneLevelProtected,
                         canInvoke:                   false,
                         includeInConfigurationFile:  true,
-                        value:                       new ListSettingValue(new List<string>(intelliToneLevel5LimitsSettingsValue), intelliToneLevel5LimitsSettingsValue[(greenZoneLimit - 79) / 3]));
+                        value:                       new ListSettingValue(new List<string>(intelliToneLevel5LimitsSettingsValue), intelliToneLevel5LimitsSettingsValue[(greenZoneLimit - minimumDB) / deltaDB]));
 
                     if (device.FirmwareVersion >= assetTagFirmwareVersion)
                     {
@@ -1050,7 +1050,7 @@ namespace LINK230_260
         /// </summary>
         public override void ApplySettings()
         {
-            Logger.Write(String.Format("LINK 260: ApplySettings - " + unwrittenSettingIds.Count + " changed settings"));
+            Logger.Write(String.Format("LINK 260: ApplySettings - {0} changed settings", unwrittenSettingIds.Count));
 
             if (!HasUnsavedChanges())
             {
