@@ -1588,9 +1588,9 @@ namespace LINK230_260
         /// SoftbuttonFunctions map to "No function", so an unknown code read from the device is
         /// shown as no function rather than throwing.
         /// </summary>
-        private string CustomButtonInt2String(int but)
+        private string CustomButtonInt2String(int buttonFunction)
         {
-            switch ((SoftbuttonFunctions)but)
+            switch ((SoftbuttonFunctions)buttonFunction)
             {
                 case SoftbuttonFunctions.SB_NONE:                return tapFunctions[0];
                 case SoftbuttonFunctions.SB_HOOK_SWITCH:         return tapFunctions[1];

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DeviceApi;
 using DevicePluginInterface.Settings;
 using System.Collections.ObjectModel;
 
